@@ -86,7 +86,7 @@ internal static class JavaRuntime
         catch (Exception e)
         { throw new InvalidOperationException("Не удалось установить Java 17. " + e.Message, e); }
     }
-    private static string? FindJava(string dir) // parse the JDK “release” file to check the version
+    internal static string? FindJava(string dir) // parse the JDK “release” file to check the version
     {
         bool Present(string path) => new FileInfo(path) is { Exists: true, Length: > 0 };
         string path = Path.Combine(dir, "bin", "java.exe");
@@ -107,8 +107,8 @@ internal static class JavaRuntime
         response.EnsureSuccessStatusCode();
         if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps)
             throw new InvalidDataException("Для загрузки Java нужен HTTPS.");
-        await using var input = await response.Content.ReadAsStreamAsync(ct);
-        await using var output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
+        using var input = await response.Content.ReadAsStreamAsync(ct);
+        using var output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[81920]; long total = 0; int percent = -1;
         // The read fails as soon as the bytes exceed the announced size. Progress is reported only
@@ -144,8 +144,8 @@ internal static class JavaRuntime
             // but create no file.
             if (entry.Name.Length == 0) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await using var input = entry.Open();
-            await using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
+            using var input = entry.Open();
+            using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
             await input.CopyToAsync(output, ct);
             // Checks the written size against the declared length, so an entry that expands to a
             // different size than its header claims fails.

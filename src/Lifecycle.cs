@@ -26,10 +26,10 @@ internal sealed record LocalPack(string Name, string Hash)
         if (!Valid) throw new InvalidDataException("Выбери ZIP со сборкой заново.");
         // The revision combines "local-" with the first 12 hash characters.
         string revision = "local-" + Hash[..12];
-        var local = project with { Revision = revision, DriveId = DriveId, Hash = Hash };
         // The new local entry goes first and at most 29 older entries follow, so History never
         // exceeds 30 items.
-        local.History = new[] { new Update(revision, Name, "Локальная сборка", DateTimeOffset.MinValue) }.Concat(project.History.Take(29)).ToArray();
+        var local = project with { Revision = revision, DriveId = DriveId, Hash = Hash,
+            History = new[] { new Update(revision, Name, "Локальная сборка", DateTimeOffset.MinValue) }.Concat(project.History.Take(29)).ToArray() };
         return local;
     }
 }

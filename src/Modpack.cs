@@ -52,10 +52,10 @@ internal sealed class Modpack(string home)
         try
         {
             progress.Report(("Копируем локальную сборку", -1));
-            await using (var input = File.OpenRead(path))
+            using (var input = File.OpenRead(path))
             {
                 if (input.Length > ArchiveLimit) throw new InvalidDataException("Архив сборки больше 2 ГБ.");
-                await using var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true);
+                using var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true);
                 await input.CopyToAsync(output, token);
             }
             // With a null release, the archive is only validated: nothing is installed, and the
@@ -96,7 +96,7 @@ internal sealed class Modpack(string home)
             if (item.Name != Path.GetFileName(item.Name)) throw new InvalidDataException("Файлы модов изменились. Открой «Сборка» и выбери «Восстановить файлы».");
             var file = new FileInfo(Path.Combine(Mods, item.Name));
             if (!file.Exists || file.Length != item.Size) throw new InvalidDataException("Файлы модов изменились. Открой «Сборка» и выбери «Восстановить файлы».");
-            await using var stream = file.OpenRead();
+            using var stream = file.OpenRead();
             // Convert.ToHexString gives uppercase hex, the same form used when the manifest was
             // written.
             if (Convert.ToHexString(await SHA256.HashDataAsync(stream, token)) != item.Sha256) throw new InvalidDataException("Файлы модов изменились. Открой «Сборка» и выбери «Восстановить файлы».");
@@ -132,8 +132,8 @@ internal sealed class Modpack(string home)
                 throw new InvalidDataException("Сборка временно недоступна на Google Диске. Проверь подключение и повтори позже.");
             var total = response.Content.Headers.ContentLength ?? 0;
             if (total > ArchiveLimit) throw new InvalidDataException("Архив сборки больше 2 ГБ.");
-            await using var input = await response.Content.ReadAsStreamAsync(ct);
-            await using (var file = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true))
+            using var input = await response.Content.ReadAsStreamAsync(ct);
+            using (var file = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, true))
             {
                 var buffer = new byte[131072];
                 long last = 0;
@@ -165,7 +165,7 @@ internal sealed class Modpack(string home)
     {
         token.ThrowIfCancellationRequested();
         progress.Report(("Проверяем архив AltaNo", -1));
-        await using var source = File.OpenRead(archive);
+        using var source = File.OpenRead(archive);
         if (source.Length > ArchiveLimit) throw new InvalidDataException("Архив сборки больше 2 ГБ.");
         var digest = Convert.ToHexString(await SHA256.HashDataAsync(source, token));
         // An empty release hash skips the comparison, but the digest is still computed and
@@ -205,10 +205,10 @@ internal sealed class Modpack(string home)
                 if (name.Contains('/') || !name.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) || name.StartsWith("Axiom-", StringComparison.OrdinalIgnoreCase) && (name.Contains('$') || name.Contains("_mapped_srg_"))) continue;
                 // Reserved device names such as "con.jar" or "com1.jar" fail here.
                 if (name.Length > 200 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || System.Text.RegularExpressions.Regex.IsMatch(name, @"^(con|prn|nul|aux|com\d|lpt\d)\.", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) throw new InvalidDataException("Некорректное имя файла мода.");
-                await using var input = entry.Open();
+                using var input = entry.Open();
                 // CreateNew makes a duplicate jar name, such as "a.jar" alongside "mods/a.jar",
                 // throw instead of overwriting.
-                await using var file = new FileStream(Path.Combine(stage, name), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                using var file = new FileStream(Path.Combine(stage, name), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
                 int count;
                 while ((count = await input.ReadAsync(block, token)) != 0)
                 {

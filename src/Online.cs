@@ -47,7 +47,7 @@ internal record Online(int Players, int Capacity, long Ms)
         var token = timeout.Token;
         using var client = new System.Net.Sockets.TcpClient { NoDelay = true };
         await client.ConnectAsync(address.DnsSafeHost, address.Port, token);
-        await using var stream = client.GetStream();
+        using var stream = client.GetStream();
         using var hello = new MemoryStream();
         WriteInt(hello, 0);
         WriteInt(hello, 763);

@@ -19,3 +19,15 @@ internal static class Program
         }catch(Exception error){MessageBox.Show(error.Message,"AltaNo",MessageBoxButtons.OK,MessageBoxIcon.Error);}
     }
 }
+
+/// <summary>
+/// Newer .NET generates this class for Windows Forms programs; on net48 it does the same two calls.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

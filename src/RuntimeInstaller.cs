@@ -120,7 +120,7 @@ internal static class RuntimeInstaller
             yield return new("assets/objects/"+relative,"https://resources.download.minecraft.net/"+relative,hash,item.Value.GetProperty("size").GetInt64());
         }
     }
-    private static IEnumerable<Artifact> Libraries(JsonElement profile)
+    internal static IEnumerable<Artifact> Libraries(JsonElement profile)
     {
         foreach(JsonElement library in profile.GetProperty("libraries").EnumerateArray())
         {
