@@ -272,8 +272,8 @@ sealed class MainWindow : Form
     async Task FetchSharedAsync()
     {
         long epoch = publicationEpoch;
-        // Only cancellation and InvalidOperationException mark the publication offline, and only
-        // when no newer publication arrived; other exceptions reach whoever awaits this task.
+        // Cancellation, a refused reply and an unreachable site mark the publication offline, and
+        // only when no newer publication arrived; other exceptions reach whoever awaits this task.
         try
         {
             var latest = await account.ReadPublicationAsync(stop.Token);
@@ -286,7 +286,7 @@ sealed class MainWindow : Form
             var oldServer = Current.Server; AcceptPublication(latest);
             if (oldServer != Current.Server) _ = PingAsync();
         }
-        catch (Exception ex) when (ex is OperationCanceledException or InvalidOperationException)
+        catch (Exception ex) when (ex is OperationCanceledException or InvalidOperationException or HttpRequestException)
         { if (epoch == publicationEpoch && !stop.IsCancellationRequested) { sharedOnline = false; State(); } }
     }
     async Task PingAsync()
