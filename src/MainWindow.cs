@@ -114,7 +114,8 @@ sealed class MainWindow : Form
         // Uses the DPI factor unless the 1120×700 design would not fit the work area with margins.
         // At 150% on a 1920×1040 work area, width allows 1.686 and height 1.446, so the scale is
         // 1.446 and the client area is about 1619×1012.
-        double scale = Math.Min(DeviceDpi / 96.0, Math.Min((work.Width - 32d) / 1120, (work.Height - 28d) / 700));
+        using var screen = CreateGraphics();
+        double scale = Math.Min(screen.DpiX / 96.0, Math.Min((work.Width - 32d) / 1120, (work.Height - 28d) / 700));
         ClientSize = new((int)(1120 * scale), (int)(700 * scale));
         Controls.Add(web);
         Shown += async (_, _) => await LoadUiAsync();

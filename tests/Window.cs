@@ -1,0 +1,93 @@
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Forms;
+
+namespace Lorlelio.Tests;
+
+/// <summary>
+/// Runs MainWindow as Program does, on its own UI thread, and speaks to it as the page does: the
+/// WebView2 stand-in prints the page's loopback address and carries the messages both ways.
+/// </summary>
+sealed class Window : IDisposable
+{
+    static readonly BlockingCollection<string> Printed = [];
+
+    // The test command sets LORLELIO_BROWSER empty, so the stand-in opens no browser (net48 can't
+    // set a variable empty).
+    static Window() => Console.SetOut(new Lines());
+
+    sealed class Lines : TextWriter
+    {
+        readonly StringBuilder line = new();
+        public override Encoding Encoding => Encoding.UTF8;
+        public override void Write(char value)
+        {
+            lock (line)
+            {
+                if (value != '\n') { line.Append(value); return; }
+                Printed.Add(line.ToString().TrimEnd('\r'));
+                line.Clear();
+            }
+        }
+    }
+
+    public readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorlelio-" + Guid.NewGuid().ToString("N"))).FullName;
+    public readonly List<JsonElement> Seen = [];
+    readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(40) };
+    readonly Queue<JsonElement> pending = new();
+    readonly Thread thread;
+    readonly string address;
+    MainWindow? form;
+
+    public Window()
+    {
+        Assert.True(Environment.GetEnvironmentVariable("LORLELIO_BROWSER") == "", "Run the tests with LORLELIO_BROWSER= set empty.");
+        thread = new Thread(() =>
+        {
+            try { form = new MainWindow(Home); Application.Run(form); }
+            catch (Exception error) { Printed.Add("WebView2: failed " + error); }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        string line;
+        do
+        {
+            if (!Printed.TryTake(out line!, 60000)) throw new TimeoutException("The window showed no page.");
+        } while (!line.StartsWith("WebView2: ", StringComparison.Ordinal));
+        Assert.DoesNotContain("WebView2: failed", line);
+        address = new Uri(line["WebView2: ".Length..]).GetLeftPart(UriPartial.Authority);
+    }
+
+    public string Get(string path) => http.GetStringAsync(address + path).Result;
+
+    public void Post(object command) =>
+        http.PostAsync(address + "/.webview/post", new StringContent(JsonSerializer.Serialize(command))).Result.EnsureSuccessStatusCode();
+
+    /// <summary>The next message of that type (and kind), skipping the others.</summary>
+    public JsonElement Next(string type, Func<JsonElement, bool>? kind = null, int seconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (pending.Count == 0)
+            {
+                foreach (var message in JsonDocument.Parse(Get("/.webview/poll")).RootElement.EnumerateArray())
+                {
+                    pending.Enqueue(message.Clone());
+                    Seen.Add(message.Clone());
+                }
+                continue;
+            }
+            var next = pending.Dequeue();
+            if (next.GetProperty("type").GetString() == type && (kind == null || kind(next))) return next;
+        }
+        throw new TimeoutException("No " + type + " message came: " + string.Join(" ", Seen));
+    }
+
+    public void Dispose()
+    {
+        try { form?.Invoke(new Action(() => form.Close())); } catch (ObjectDisposedException) { }
+        thread.Join(20000);
+    }
+}
