@@ -17,6 +17,24 @@ sealed class Window : IDisposable
     // set a variable empty).
     static Window() => Console.SetOut(new Lines());
 
+    /// <summary>One UI thread for every window, as Mono's Windows Forms wants.</summary>
+    static readonly Control Ui = StartUi();
+
+    static Control StartUi()
+    {
+        var anchor = new TaskCompletionSource<Control>();
+        var thread = new Thread(() =>
+        {
+            var control = new Control();
+            control.CreateControl();
+            anchor.SetResult(control);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return anchor.Task.Result;
+    }
+
     sealed class Lines : TextWriter
     {
         readonly StringBuilder line = new();
@@ -36,26 +54,18 @@ sealed class Window : IDisposable
     public readonly List<JsonElement> Seen = [];
     readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(40) };
     readonly Queue<JsonElement> pending = new();
-    readonly Thread thread;
     readonly string address;
     MainWindow? form;
 
     public Window()
     {
         Assert.True(Environment.GetEnvironmentVariable("LORLELIO_BROWSER") == "", "Run the tests with LORLELIO_BROWSER= set empty.");
-        thread = new Thread(() =>
-        {
-            try { form = new MainWindow(Home); Application.Run(form); }
-            catch (Exception error) { Printed.Add("WebView2: failed " + error); }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        Ui.Invoke(new Action(() => { form = new MainWindow(Home); form.Show(); }));
         string line;
         do
         {
             if (!Printed.TryTake(out line!, 60000)) throw new TimeoutException("The window showed no page.");
         } while (!line.StartsWith("WebView2: ", StringComparison.Ordinal));
-        Assert.DoesNotContain("WebView2: failed", line);
         address = new Uri(line["WebView2: ".Length..]).GetLeftPart(UriPartial.Authority);
     }
 
@@ -85,9 +95,5 @@ sealed class Window : IDisposable
         throw new TimeoutException("No " + type + " message came: " + string.Join(" ", Seen));
     }
 
-    public void Dispose()
-    {
-        try { form?.Invoke(new Action(() => form.Close())); } catch (ObjectDisposedException) { }
-        thread.Join(20000);
-    }
+    public void Dispose() => Ui.Invoke(new Action(() => form?.Close()));
 }
