@@ -29,4 +29,16 @@ public class WindowTests
         window.Post(new { cmd = "remember", nickname = "no" });
         Assert.Equal("Ник должен содержать от 3 до 16 латинских букв, цифр или знаков _.", window.Next("error").GetProperty("text").GetString());
     }
+
+    [Fact]
+    public void ThePageComesFromTheExeAndSendsEveryCommand()
+    {
+        using var window = new Window();
+        string page = window.Get("/ui/index.html");
+        foreach (string command in new[] { "ready", "remember", "save", "play", "repair", "cancel", "refresh", "chooseZip", "autoPack",
+            "login", "register", "recover", "resend", "verify", "logout", "cancelAuth", "openInbox", "forum", "loadAdmin", "hashZip",
+            "publish", "minimize", "close", "copy", "folder", "logs" })
+            Assert.Contains($"cmd: '{command}'", page);
+        Assert.ThrowsAny<Exception>(() => window.Get("/ui/missing.js"));
+    }
 }
