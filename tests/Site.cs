@@ -11,12 +11,21 @@ namespace Lorlelio.Tests;
 sealed class Site : IDisposable
 {
     static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    static readonly Lazy<string> Built = new(() =>
+    static readonly Dictionary<string, string> Builds = [];
+
+    /// <summary>Builds a stand-in of stubs/ once and gives the path of its output file.</summary>
+    public static string Build(string stub, string file)
     {
-        string output = Path.Combine(Path.GetTempPath(), "lorlelio-site-" + Guid.NewGuid().ToString("N"));
-        Assert.Equal(0, Run("build " + Quote(Path.Combine(Root, "stubs", "site")) + " -nologo -v q -o " + Quote(output)));
-        return Path.Combine(output, "site.dll");
-    });
+        lock (Builds)
+        {
+            if (Builds.TryGetValue(stub, out var built)) return built;
+            string output = Path.Combine(Path.GetTempPath(), "lorlelio-" + stub + "-" + Guid.NewGuid().ToString("N"));
+            Assert.Equal(0, Run("build " + Quote(Path.Combine(Root, "stubs", stub)) + " -nologo -v q -o " + Quote(output)));
+            return Builds[stub] = Path.Combine(output, file);
+        }
+    }
+
+    public static string Stub(string path) => Path.Combine(Root, "stubs", path);
     public static readonly string Inbox = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "data", "AltaNo-Test-Mail.html"));
     readonly string data = Path.Combine(Path.GetTempPath(), "lorlelio-site-data-" + Guid.NewGuid().ToString("N"));
     readonly Process process;
@@ -24,7 +33,7 @@ sealed class Site : IDisposable
     public Site()
     {
         File.Delete(Inbox);
-        process = Process.Start(new ProcessStartInfo("dotnet", $"{Quote(Built.Value)} --data {Quote(data)} --inbox {Quote(Inbox)}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        process = Process.Start(new ProcessStartInfo("dotnet", $"{Quote(Build("site", "site.dll"))} --data {Quote(data)} --inbox {Quote(Inbox)}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
         {
             try { using var probe = new TcpClient("127.0.0.1", 58060); return; }
@@ -35,16 +44,16 @@ sealed class Site : IDisposable
     static string FindRoot(string folder) => Directory.Exists(Path.Combine(folder, "stubs", "site")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))!);
     static string Quote(string path) => "\"" + path + "\"";
 
-    static int Run(string arguments)
+    public static int Run(string arguments, string program = "dotnet")
     {
-        using var process = Process.Start(new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        using var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
         process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return process.ExitCode;
     }
 
     /// <summary>The owner's tool: `site admin NICK`.</summary>
-    public void Admin(string nickname) => Assert.Equal(0, Run($"{Quote(Built.Value)} admin {nickname} --data {Quote(data)}"));
+    public void Admin(string nickname) => Assert.Equal(0, Run($"{Quote(Build("site", "site.dll"))} admin {nickname} --data {Quote(data)}"));
 
     /// <summary>The newest code mailed to that nickname, read from the test inbox page.</summary>
     public static string Code(string nickname) =>

@@ -57,8 +57,9 @@ sealed class Window : IDisposable
     readonly string address;
     MainWindow? form;
 
-    public Window()
+    public Window(Action<string>? prepare = null)
     {
+        prepare?.Invoke(Home);
         Assert.True(Environment.GetEnvironmentVariable("LORLELIO_BROWSER") == "", "Run the tests with LORLELIO_BROWSER= set empty.");
         Ui.Invoke(new Action(() => { form = new MainWindow(Home); form.Show(); }));
         string line;
