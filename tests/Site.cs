@@ -52,6 +52,10 @@ sealed class Site : IDisposable
         return process.ExitCode;
     }
 
+    /// <summary>Puts a publication in the site's data file, which it reads on every request.</summary>
+    public void Publish(string publication) => File.WriteAllText(Path.Combine(data, "site.json"),
+        $$"""{"accounts":[],"challenges":[],"sessions":{},"mails":[],"publication":{{publication}}}""");
+
     /// <summary>The owner's tool: `site admin NICK`.</summary>
     public void Admin(string nickname) => Assert.Equal(0, Run($"{Quote(Build("site", "site.dll"))} admin {nickname} --data {Quote(data)}"));
 

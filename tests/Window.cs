@@ -70,6 +70,8 @@ sealed class Window : IDisposable
         address = new Uri(line["WebView2: ".Length..]).GetLeftPart(UriPartial.Authority);
     }
 
+    public static string ClipboardText() => (string)Ui.Invoke(new Func<string>(Clipboard.GetText));
+
     public string Get(string path) => http.GetStringAsync(address + path).Result;
 
     public void Post(object command) =>
