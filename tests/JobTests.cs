@@ -33,7 +33,7 @@ public class JobTests
         {
             string zip = Path.Combine(home, "Моя сборка.zip");
             File.WriteAllBytes(zip, PlayTests.Zip(("mods/altano-core.jar", PlayTests.Jar)));
-            chosen = new Modpack(home).StageLocalAsync(zip, new Progress<(string, double)>(), default).Result;
+            chosen = new Modpack(home).StageLocalAsync(zip, PlayTests.Quiet, default).Result;
             Settings.Write(Path.Combine(home, "selected-pack.json"), chosen);
         });
         window.Post(new { cmd = "ready" });

@@ -8,8 +8,8 @@ namespace Lorlelio.Tests;
 
 public class PlayTests
 {
-    static readonly IProgress<(string, double)> Quiet = new Progress<(string, double)>();
-    static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorlelio-" + Guid.NewGuid().ToString("N"))).FullName;
+    public static readonly IProgress<(string, double)> Quiet = new Progress<(string, double)>();
+    public static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorlelio-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public static byte[] Zip(params (string Name, byte[] Data)[] files)
     {

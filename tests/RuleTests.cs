@@ -9,8 +9,6 @@ namespace Lorlelio.Tests;
 /// <summary>The rules the jobs rest on.</summary>
 public class RuleTests
 {
-    static readonly IProgress<(string, double)> Quiet = new Progress<(string, double)>();
-    static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorlelio-" + Guid.NewGuid().ToString("N"))).FullName;
     static readonly string Id = "abcdefghijklmnopqrstuv", Sha = new('A', 64);
 
     [Theory]
