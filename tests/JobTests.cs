@@ -68,4 +68,25 @@ public class JobTests
         Assert.True(window.Next("confirm").GetProperty("repair").GetBoolean());
         Assert.DoesNotContain(window.Seen, m => Text(m, "type") is "progress" or "playing");
     }
+
+    [Fact]
+    public void CancelStopsTheModCheckBeforeTheGameStarts()
+    {
+        using var window = new Window(home =>
+        {
+            string runtime = Path.Combine(home, "minecraft"), mods = Directory.CreateDirectory(Path.Combine(home, "game", "mods")).FullName;
+            Assert.Equal(0, Site.Run(Site.Stub("minecraft/place.sh") + " " + runtime, "bash"));
+            PlayTests.Jre(Path.Combine(runtime, "runtime", "jre"), [1]);
+            // A large installed mod keeps the check busy long enough to cancel it.
+            using (var jar = File.Create(Path.Combine(mods, "altano-core.jar"))) jar.SetLength(4L << 30);
+            Settings.Write(Path.Combine(mods, ".lorlelio.json"), new Installed(Release.BuiltIn.Key, "", [new("altano-core.jar", 4L << 30, new string('A', 64))]));
+        });
+        window.Post(new { cmd = "play", nickname = "Steve" });
+        window.Next("progress");
+        window.Post(new { cmd = "cancel" });
+        Assert.Equal("Операция отменена", Text(window.Next("notice"), "text"));
+        window.Next("idle");
+        Assert.DoesNotContain(window.Seen, m => Text(m, "type") is "playing" or "error");
+        File.Delete(Path.Combine(window.Home, "game", "mods", "altano-core.jar"));
+    }
 }
