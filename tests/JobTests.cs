@@ -74,9 +74,8 @@ public class JobTests
     {
         using var window = new Window(home =>
         {
-            string runtime = Path.Combine(home, "minecraft"), mods = Directory.CreateDirectory(Path.Combine(home, "game", "mods")).FullName;
-            Assert.Equal(0, Site.Run(Site.Stub("minecraft/place.sh") + " " + runtime, "bash"));
-            PlayTests.Jre(Path.Combine(runtime, "runtime", "jre"), [1]);
+            string mods = Directory.CreateDirectory(Path.Combine(home, "game", "mods")).FullName;
+            PlayTests.Game(home, [1]);
             // A large installed mod keeps the check busy long enough to cancel it.
             using (var jar = File.Create(Path.Combine(mods, "altano-core.jar"))) jar.SetLength(4L << 30);
             Settings.Write(Path.Combine(mods, ".lorlelio.json"), new Installed(Release.BuiltIn.Key, "", [new("altano-core.jar", 4L << 30, new string('A', 64))]));

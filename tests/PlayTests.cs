@@ -34,15 +34,21 @@ public class PlayTests
         return Path.Combine(folder, "bin", "java.exe");
     }
 
+    /// <summary>The game stand-in placed in the launcher's runtime folder, with a Java kept there.</summary>
+    public static string Game(string home, byte[] java)
+    {
+        string runtime = Path.Combine(home, "minecraft");
+        Assert.Equal(0, Site.Run(Site.Stub("minecraft/place.sh") + " " + runtime, "bash"));
+        return Jre(Path.Combine(runtime, "runtime", "jre"), java);
+    }
+
     [Fact]
     public void PlayInstallsALocalPackStartsTheGameAndReportsAFailedExit()
     {
         string java = "";
         using var window = new Window(home =>
         {
-            string runtime = Path.Combine(home, "minecraft");
-            Assert.Equal(0, Site.Run(Site.Stub("minecraft/place.sh") + " " + runtime, "bash"));
-            java = Jre(Path.Combine(runtime, "runtime", "jre"), File.ReadAllBytes(Site.Build("java", "java.exe")));
+            java = Game(home, File.ReadAllBytes(Site.Build("java", "java.exe")));
             string zip = Path.Combine(home, "Моя сборка.zip");
             File.WriteAllBytes(zip, Zip(("mods/altano-core.jar", Jar)));
             Settings.Write(Path.Combine(home, "selected-pack.json"), new Modpack(home).StageLocalAsync(zip, Quiet, default).Result);

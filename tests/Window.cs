@@ -50,7 +50,7 @@ sealed class Window : IDisposable
         }
     }
 
-    public readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorlelio-" + Guid.NewGuid().ToString("N"))).FullName;
+    public readonly string Home = PlayTests.Temp();
     public readonly List<JsonElement> Seen = [];
     readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(40) };
     readonly Queue<JsonElement> pending = new();
