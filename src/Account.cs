@@ -207,7 +207,12 @@ internal sealed partial class Account
             return null;
         var (status, data) = await RequestAsync("me", token, null, previous);
         // If session changed during the await, for example through SignOutAsync, the reply belongs
-        // to an old session and is dropped as null.
+        // to an old session and is dropped as null. A session the server refuses is cleared.
+        if (status == HttpStatusCode.Unauthorized && session == previous)
+        {
+            session = null;
+            IsAdmin = false;
+        }
         if (status == HttpStatusCode.Unauthorized || session != previous)
             return null;
         string nickname = UserName(data);
@@ -270,7 +275,14 @@ internal sealed partial class Account
         };
         var (status, data) = await RequestAsync("publish", token, body, bearer);
         if (status == HttpStatusCode.Unauthorized)
+        {
+            if (session == bearer)
+            {
+                session = null;
+                IsAdmin = false;
+            }
             throw new InvalidOperationException("Срок сессии истёк. Войди снова.");
+        }
         if (status != HttpStatusCode.OK)
             throw new InvalidOperationException(InvalidReply);
         Publication published = Publication.Parse(data);

@@ -26,6 +26,9 @@ public class AccountTests
         Assert.Equal("Alex", await account.ConfirmAsync("123456", "", default));
         Assert.True(account.IsAdmin);
         Assert.Null(await account.VerifyAsync(default));
+        // The refused session is gone, so a new sign-in may begin.
+        Assert.False(account.IsAdmin);
+        Assert.NotNull(await account.BeginAsync("login", "alex", "", "secret-pass", default));
 
         Assert.Equal(("GET", "/api/mail-mode", "", null), site.Requests[0]);
         Assert.Equal(("POST", "/api/login", """{"nickname":"alex","password":"secret-pass"}""", null), site.Requests[1]);
