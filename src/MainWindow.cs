@@ -491,10 +491,12 @@ sealed class MainWindow : Form
 
     async Task RunAsync(Release selected, bool repair, bool install)
     {
+        // Repair prepares with a fixed player name; play validates the stored nickname again, before
+        // busy is set.
+        string nickname = repair ? "Player" : Settings.PlayerName(settings.Nickname);
         busy = true;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
-        // Repair prepares with a fixed player name; play validates the stored nickname again.
-        operation = cts; var ct = cts.Token; string nickname = repair ? "Player" : Settings.PlayerName(settings.Nickname);
+        operation = cts; var ct = cts.Token;
         // Progress is hidden once the game runs.
         var progress = new Progress<(string state, double value)>(p => { if (operation == cts && !playing) Send(new { type = "progress", Text = p.state, Fraction = p.value }); });
         // The finally clears busy and playing, returns the page to idle, resends state and

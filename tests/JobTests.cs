@@ -67,6 +67,20 @@ public class JobTests
         window.Post(new { cmd = "repair" });
         Assert.True(window.Next("confirm").GetProperty("repair").GetBoolean());
         Assert.DoesNotContain(window.Seen, m => Text(m, "type") is "progress" or "playing");
+
+        // A nickname cleared while play waits for the site's publication is refused, and play
+        // still answers afterwards.
+        using var answer = new ManualResetEventSlim();
+        using var site = new Loopback((_, _) => { answer.Wait(); return Loopback.Json(404, "{}"); }, 58060);
+        window.Post(new { cmd = "refresh" });
+        window.Post(new { cmd = "play", nickname = "Steve", confirmed = Release.BuiltIn.Key });
+        window.Next("lookup");
+        window.Post(new { cmd = "remember", nickname = "" });
+        Thread.Sleep(500);
+        answer.Set();
+        Assert.StartsWith("Ник должен", Text(window.Next("error"), "text"));
+        window.Post(new { cmd = "play", nickname = "Steve" });
+        window.Next("confirm", seconds: 20);
     }
 
     [Fact]
