@@ -22,12 +22,14 @@ internal sealed record PublishedPack(string DriveId, string Sha256, string Name,
 
     /// <summary>
     /// A name must be 1 to 64 UTF-16 units and not blank, with no control, format, separator or
-    /// lone surrogate code points.
+    /// lone surrogate code points. Runes read a lone surrogate as U+FFFD, so those are matched on
+    /// the UTF-16 units.
     /// </summary>
     static bool ValidName(string? name) => name is not null && name.Length is > 0 and <= 64 &&
         name.Trim().Length > 0 && !name.EnumerateRunes().Any(c =>
             Rune.GetUnicodeCategory(c) is UnicodeCategory.LineSeparator or UnicodeCategory.ParagraphSeparator
-                or UnicodeCategory.Control or UnicodeCategory.Format or UnicodeCategory.Surrogate);
+                or UnicodeCategory.Control or UnicodeCategory.Format or UnicodeCategory.Surrogate) &&
+        !Regex.IsMatch(name, @"[\uD800-\uDBFF](?![\uDC00-\uDFFF])|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]");
 
     /// <summary>
     /// Only upper-case hex passes, which is why FromInput upper-cases first; the built-in drive id
