@@ -274,15 +274,14 @@ internal sealed partial class Account
             pack = pack == null ? null : new { driveId = pack.DriveId, sha256 = pack.Sha256, name = pack.Name }
         };
         var (status, data) = await RequestAsync("publish", token, body, bearer);
-        if (status == HttpStatusCode.Unauthorized)
+        // A session the server refuses is cleared, unless another one replaced it meanwhile.
+        if (status == HttpStatusCode.Unauthorized && session == bearer)
         {
-            if (session == bearer)
-            {
-                session = null;
-                IsAdmin = false;
-            }
-            throw new InvalidOperationException("Срок сессии истёк. Войди снова.");
+            session = null;
+            IsAdmin = false;
         }
+        if (status == HttpStatusCode.Unauthorized)
+            throw new InvalidOperationException("Срок сессии истёк. Войди снова.");
         if (status != HttpStatusCode.OK)
             throw new InvalidOperationException(InvalidReply);
         Publication published = Publication.Parse(data);
