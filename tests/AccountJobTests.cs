@@ -1,12 +1,11 @@
 using System.Text.Json;
+using static Lorlelio.Tests.Window;
 
 namespace Lorlelio.Tests;
 
 /// <summary>The account and admin jobs, from the page's commands to the site stand-in and back.</summary>
 public class AccountJobTests
 {
-    static string Text(JsonElement message, string name) => message.GetProperty(name).GetString()!;
-
     [Fact]
     public void ANewAccountIsSignedOutUntilMadeAdminThenPublishes()
     {

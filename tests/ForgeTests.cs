@@ -10,7 +10,7 @@ public class ForgeTests
     [Fact]
     public void PrepareJoinsBothProfilesUnderTheWindowsRules()
     {
-        string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        string root = PlayTests.Temp();
         void Profile(string id, string json) => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "versions", id)).FullName, id + ".json"), json);
         string osx = """ "rules":[{"action":"allow","os":{"name":"osx"}}], """, windows = """ "rules":[{"action":"allow","os":{"name":"windows"}}], """;
         Profile("base", $$$"""

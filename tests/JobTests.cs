@@ -1,12 +1,11 @@
 using System.Text.Json;
+using static Lorlelio.Tests.Window;
 
 namespace Lorlelio.Tests;
 
 /// <summary>The remaining jobs of the page, through the window as the program joins it.</summary>
 public class JobTests
 {
-    static string Text(JsonElement message, string name) => message.GetProperty(name).GetString()!;
-
     [Fact]
     public void RefreshKeepsTheBuiltInReleaseWithoutTheFeedAndTakesTheSitesServer()
     {

@@ -70,6 +70,9 @@ sealed class Window : IDisposable
         address = new Uri(line["WebView2: ".Length..]).GetLeftPart(UriPartial.Authority);
     }
 
+    /// <summary>A string field of a message from the window.</summary>
+    public static string Text(JsonElement message, string name) => message.GetProperty(name).GetString()!;
+
     public static string ClipboardText() => (string)Ui.Invoke(new Func<string>(Clipboard.GetText));
 
     public string Get(string path) => http.GetStringAsync(address + path).Result;
