@@ -1,6 +1,6 @@
 namespace Lorlelio.Tests;
 
-public class LifecycleTests
+public class LocalPackTests
 {
     [Fact]
     public void LocalPackGoesFirstInAHistoryOfAtMostThirty()
@@ -11,8 +11,8 @@ public class LifecycleTests
         Assert.Equal(Release.BuiltIn.History, local.History.Skip(1));
         Assert.Equal(("local-zip", pack.Hash), (local.DriveId, local.Hash));
 
-        var long_ = Release.BuiltIn with { History = Enumerable.Range(0, 30).Select(i => new Update("r" + i, "n" + i, "", default)).ToArray() };
-        var capped = pack.Apply(long_).History;
+        var thirty = Release.BuiltIn with { History = Enumerable.Range(0, 30).Select(i => new Update("r" + i, "n" + i, "", default)).ToArray() };
+        var capped = pack.Apply(thirty).History;
         Assert.Equal(30, capped.Length);
         Assert.Equal("r28", capped[^1].Revision);
     }

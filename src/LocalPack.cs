@@ -28,8 +28,7 @@ internal sealed record LocalPack(string Name, string Hash)
         string revision = "local-" + Hash[..12];
         // The new local entry goes first and at most 29 older entries follow, so History never
         // exceeds 30 items.
-        var local = project with { Revision = revision, DriveId = DriveId, Hash = Hash,
+        return project with { Revision = revision, DriveId = DriveId, Hash = Hash,
             History = new[] { new Update(revision, Name, "Локальная сборка", DateTimeOffset.MinValue) }.Concat(project.History.Take(29)).ToArray() };
-        return local;
     }
 }
