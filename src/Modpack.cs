@@ -14,18 +14,17 @@ namespace Lorlelio;
 
 internal sealed class Modpack(string home)
 {
-    private string gn = home;
     private const long ArchiveLimit = 2147483648;
     /// <summary>
     /// The client has no overall timeout, so each download is bounded only by the token passed to
     /// GetAsync.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
-    public string Game => Path.Combine(gn, "game");
-    public string Runtime => Path.Combine(gn, "minecraft");
+    public string Game => Path.Combine(home, "game");
+    public string Runtime => Path.Combine(home, "minecraft");
     private string Mods => Path.Combine(Game, "mods");
     private string Manifest => Path.Combine(Mods, ".lorlelio.json");
-    private string Cache => Path.Combine(gn, "packs");
+    private string Cache => Path.Combine(home, "packs");
     /// <summary>
     /// True only when a manifest exists in the mods folder and lists at least one jar; the files
     /// themselves are not checked.
@@ -77,7 +76,7 @@ internal sealed class Modpack(string home)
         // Only the manifest key, a non-empty mod list and the two runtime files are checked; jar
         // contents are not hashed.
         return stamp?.Key == release.Key && stamp.Mods is { Count: > 0 } &&
-            File.Exists(Path.Combine(Runtime, "versions", "1.20.1-forge-47.4.28", "1.20.1-forge-47.4.28.json")) &&
+            File.Exists(Path.Combine(Runtime, "versions", Release.Profile, Release.Profile + ".json")) &&
             File.Exists(Path.Combine(Runtime, ".ready"));
     }
     public async Task CheckModsAsync(Release release, IProgress<(string, double)> progress, CancellationToken token)
@@ -106,7 +105,7 @@ internal sealed class Modpack(string home)
     }
     public async Task InstallAsync(Release release, IProgress<(string, double)> progress, CancellationToken token)
     {
-        if (release.DriveId == "local-zip")
+        if (release.DriveId == LocalPack.DriveId)
         {
             token.ThrowIfCancellationRequested();
             // A local pack is reused from the cache written by StageLocalAsync, keyed by the
@@ -116,7 +115,7 @@ internal sealed class Modpack(string home)
             await ImportAsync(cached, release, progress, token);
             return;
         }
-        var zip = Path.Combine(gn, "pack-" + Guid.NewGuid().ToString("N") + ".zip");
+        var zip = Path.Combine(home, "pack-" + Guid.NewGuid().ToString("N") + ".zip");
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         // The linked source cancels after 45 minutes or when the caller cancels, whichever comes
         // first.
@@ -233,7 +232,7 @@ internal sealed class Modpack(string home)
             Settings.Write(Path.Combine(stage, ".lorlelio.json"), new Installed(release.Key, digest, mods));
             token.ThrowIfCancellationRequested();
             // The short uid suffix keeps two backups made in the same second apart.
-            var backup = Path.Combine(gn, "backup", "mods-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + uid[..6]);
+            var backup = Path.Combine(home, "backup", "mods-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + uid[..6]);
             if (Directory.Exists(Mods))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
