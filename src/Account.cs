@@ -103,7 +103,7 @@ internal sealed partial class Account
     private static string Site(string address)
     {
         address = address.Trim();
-        if (address == LocalSite || address == "http://127.0.0.1:58060/")
+        if (address == LocalSite || address == LocalSite + "/")
             return LocalSite;
         if (address.Length <= 2048
             && Regex.IsMatch(address, @"\Ahttps://[^\\/?#@\s]+/?\z", RegexOptions.IgnoreCase)

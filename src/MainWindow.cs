@@ -149,7 +149,7 @@ sealed class MainWindow : Form
             Core.NewWindowRequested += (_, e) => e.Handled = true;
             Core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
             // Only the one UI page may load; every other navigation is cancelled.
-            Core.NavigationStarting += (_, e) => e.Cancel = e.Uri != "https://lorlelio.local/ui/index.html";
+            Core.NavigationStarting += (_, e) => e.Cancel = e.Uri != Origin + "ui/index.html";
             // The "*" filter with context All routes every request, including external ones,
             // through the handler below.
             Core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
@@ -169,11 +169,11 @@ sealed class MainWindow : Form
             {
                 // Messages from any other source, or after shutdown starts, are dropped; handler
                 // failures go to Error so the page shows them.
-                if (e.Source != "https://lorlelio.local/ui/index.html" || stop.IsCancellationRequested) return;
+                if (e.Source != Origin + "ui/index.html" || stop.IsCancellationRequested) return;
                 try { using var doc = System.Text.Json.JsonDocument.Parse(e.WebMessageAsJson); await HandleAsync(doc.RootElement); }
                 catch (Exception ex) { Error(ex); }
             };
-            Core.Navigate("https://lorlelio.local/ui/index.html");
+            Core.Navigate(Origin + "ui/index.html");
         }
         catch (Exception ex) { MessageBox.Show("Для окна лаунчера нужен Microsoft Edge WebView2 Runtime.\n\n" + ex.Message, Text); Close(); }
     }
@@ -512,13 +512,13 @@ sealed class MainWindow : Form
                 if (install)
                 {
                     string marker = Path.Combine(pack.Runtime, ".ready");
-                    if (repair || !File.Exists(marker) || !File.Exists(Path.Combine(pack.Runtime, "versions", "1.20.1-forge-47.4.28", "1.20.1-forge-47.4.28.json")))
+                    if (repair || !File.Exists(marker) || !File.Exists(Path.Combine(pack.Runtime, "versions", Release.Profile, Release.Profile + ".json")))
                     {
                         // The marker is deleted before installing and written only after success,
                         // so an interrupted install is redone next time.
                         File.Delete(marker);
                         await RuntimeInstaller.InstallAsync(pack.Runtime, java, progress, ct);
-                        File.WriteAllText(marker, "1.20.1-forge-47.4.28");
+                        File.WriteAllText(marker, Release.Profile);
                     }
                     // Installing fetches the selected pack; a ready pack without repair only has
                     // its mods checked.
@@ -529,7 +529,7 @@ sealed class MainWindow : Form
                 return java;
             }, ct);
             ct.ThrowIfCancellationRequested();
-            var info = await Task.Run(() => Forge.Prepare(pack.Runtime, "1.20.1-forge-47.4.28", pack.Game, javaPath, nickname, settings.Ram, selected.Server, settings.Fullscreen), ct);
+            var info = await Task.Run(() => Forge.Prepare(pack.Runtime, Release.Profile, pack.Game, javaPath, nickname, settings.Ram, selected.Server, settings.Fullscreen), ct);
             ct.ThrowIfCancellationRequested();
             // Repair ends after preparing the launch, without starting the game.
             if (repair) { Send(new { type = "notice", text = "Сборка готова к запуску" }); return; }

@@ -33,8 +33,8 @@ internal static class RuntimeInstaller
     /// Both fixed artifacts carry 64-digit hashes, so MatchesAsync checks them with SHA-256, while
     /// manifest entries use SHA-1.
     /// </summary>
-    internal static readonly Artifact Manifest = new("versions/1.20.1/1.20.1.json","https://piston-meta.mojang.com/v1/packages/da2429a8f122eb71e48cf7f70a996536fba55088/1.20.1.json","38b9d056dcfde60030f4cfebf168b76e1ad873366fdb03b715bb94ae0bb2fb1d",35038);
-    internal static readonly Artifact Installer = new("installer/forge-1.20.1-47.4.28-installer.jar","https://maven.minecraftforge.net/net/minecraftforge/forge/1.20.1-47.4.28/forge-1.20.1-47.4.28-installer.jar","d615397a6b2f1e99d4b454e2db2b4ca2e94be91d5e0243c8c7e023d965db39e7",8_859_760);
+    internal static readonly Artifact Manifest = new($"versions/{Version}/{Version}.json","https://piston-meta.mojang.com/v1/packages/da2429a8f122eb71e48cf7f70a996536fba55088/1.20.1.json","38b9d056dcfde60030f4cfebf168b76e1ad873366fdb03b715bb94ae0bb2fb1d",35038);
+    internal static readonly Artifact Installer = new($"installer/forge-{ForgeVersion}-installer.jar","https://maven.minecraftforge.net/net/minecraftforge/forge/1.20.1-47.4.28/forge-1.20.1-47.4.28-installer.jar","d615397a6b2f1e99d4b454e2db2b4ca2e94be91d5e0243c8c7e023d965db39e7",8_859_760);
     /// <summary>
     /// Location rejects any segment that is empty, "." or "..", or that holds characters illegal in
     /// file names, so no entry resolves outside root. MatchesAsync compares length before hashing.
@@ -101,8 +101,8 @@ internal static class RuntimeInstaller
     internal static IEnumerable<Artifact> MinecraftFiles(JsonElement mc,JsonElement assets)
     {
         var downloads=mc.GetProperty("downloads");
-        yield return Artifact.From("versions/1.20.1/1.20.1.jar",downloads.GetProperty("client"));
-        yield return Artifact.From("libraries/net/minecraft/client/1.20.1-20230612.114412/client-1.20.1-20230612.114412-mappings.txt",downloads.GetProperty("client_mappings"));
+        yield return Artifact.From($"versions/{Version}/{Version}.jar",downloads.GetProperty("client"));
+        yield return Artifact.From($"libraries/net/minecraft/client/{McpVersion}/client-{McpVersion}-mappings.txt",downloads.GetProperty("client_mappings"));
         JsonElement file=mc.GetProperty("logging").GetProperty("client").GetProperty("file");
         yield return Artifact.From("assets/log_configs/"+file.GetProperty("id").GetString()!,file);
         foreach(Artifact library in Libraries(mc))
@@ -165,8 +165,8 @@ internal static class RuntimeInstaller
         // cancellation is then rethrown as such, and only a pure timeout becomes the 15-minute
         // error.
         try{await process.WaitForExitAsync(timeout.Token);}catch(OperationCanceledException){try{process.Kill(true);}catch(InvalidOperationException){}await process.WaitForExitAsync(CancellationToken.None);token.ThrowIfCancellationRequested();throw new InvalidDataException("Установка Forge заняла больше 15 минут. Повтори попытку.");}
-        string version=Path.Combine(root,"versions",ForgeId,"1.20.1-forge-47.4.28.json");
-        string client=Path.Combine(root,"libraries/net/minecraftforge/forge/1.20.1-47.4.28/forge-1.20.1-47.4.28-client.jar");
+        string version=Path.Combine(root,"versions",ForgeId,ForgeId+".json");
+        string client=Path.Combine(root,$"libraries/net/minecraftforge/forge/{ForgeVersion}/forge-{ForgeVersion}-client.jar");
         // Exit code 0 alone is not enough: the version file and client jar must exist, and the
         // message points to installer.log in root.
         if(process.ExitCode!=0 || !File.Exists(version) || !File.Exists(client))throw new InvalidDataException($"Forge не завершил установку (код {process.ExitCode}). См. {Path.Combine(root,"installer.log")}");
