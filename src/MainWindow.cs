@@ -230,8 +230,8 @@ sealed class MainWindow : Form
             {
                 // A null result means the code completed a password change; otherwise the result
                 // is the signed-in name, which is kept only for an admin account.
-                var adminError = await account.ConfirmAsync(Field("code"), Field("password"), ct);
-                if (adminError == null) { Send(new { type = "passwordChanged" }); return; }
+                var nickname = await account.ConfirmAsync(Field("code"), Field("password"), ct);
+                if (nickname == null) { Send(new { type = "passwordChanged" }); return; }
                 if (!account.IsAdmin)
                 {
                     // Non-admin accounts are signed out at once. The message depends on whether
@@ -242,7 +242,7 @@ sealed class MainWindow : Form
                     Identity(reason + (account.IsLocal ? " Владелец сервера может назначить права через AltaNo-Admin.cmd. Затем войди снова." : " Попроси владельца проекта назначить права и войди снова."), restart: true);
                     return;
                 }
-                adminName = adminError; Identity(); return;
+                adminName = nickname; Identity(); return;
             }
             // resend keeps the flag from the flow it repeats, so a verify after resending a
             // registration still reports a created account.
@@ -339,25 +339,25 @@ sealed class MainWindow : Form
                 // loadAdmin re-checks the session with the server before reading the publication.
                 if (await account.VerifyAsync(ct) == null || !account.IsAdmin) throw new InvalidOperationException("Проверь права администратора и войди заново.");
                 var loaded = await account.ReadPublicationAsync(ct);
-                var loadedNotice = Current.Server;
+                var oldServer = Current.Server;
                 AcceptPublication(loaded); Send(new { type = "admin", item = loaded, saved = false });
-                if (Current.Server != loadedNotice) _ = PingAsync();
+                if (Current.Server != oldServer) _ = PingAsync();
                 return;
             }
             if (command == "hashZip")
             {
                 // hashZip only inspects a chosen ZIP and returns its name and hash; nothing is
                 // published.
-                var loaded = await ChooseZipAsync(true);
-                Send(new { type = "admin", name = loaded?.Name, hash = loaded?.Hash }); return;
+                var chosen = await ChooseZipAsync(true);
+                Send(new { type = "admin", name = chosen?.Name, hash = chosen?.Hash }); return;
             }
             // Only publish reaches here; a missing version property throws and is reported as an
             // admin error.
-            var release = await account.PublishAsync(request.GetProperty("version").GetInt64(), Value(request, "server"), Value(request, "downloadUrl"), Value(request, "hash"), Value(request, "name"), ct);
-            var sharedChanged = Current.Server;
-            AcceptPublication(release);
-            Send(new { type = "admin", item = release, saved = command == "publish" });
-            if (Current.Server != sharedChanged) _ = PingAsync();
+            var publication = await account.PublishAsync(request.GetProperty("version").GetInt64(), Value(request, "server"), Value(request, "downloadUrl"), Value(request, "hash"), Value(request, "name"), ct);
+            var previousServer = Current.Server;
+            AcceptPublication(publication);
+            Send(new { type = "admin", item = publication, saved = command == "publish" });
+            if (Current.Server != previousServer) _ = PingAsync();
         }
         catch (Exception ex)
         {
@@ -383,7 +383,7 @@ sealed class MainWindow : Form
         {
             // A Progress created here posts callbacks back to the UI thread. Updates are shown
             // only when choosing a local pack, and only while this check still owns operation.
-            var progress = new Progress<(string state, double value)>(p => { if (operation == cts && !forPublication) Send(new { type = "progress", Text = p.state, Fraction = p.value }); });
+            var progress = new Progress<(string state, double value)>(p => { if (operation == cts && !forPublication) Send(new { type = "progress", text = p.state, fraction = p.value }); });
             if (!forPublication) Send(new { type = "progress", text = "Проверяем ZIP", fraction = -1 });
             string path = dialog.FileName;
             // Staging runs on the thread pool; the last argument is true only when choosing a
@@ -498,7 +498,7 @@ sealed class MainWindow : Form
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         operation = cts; var ct = cts.Token;
         // Progress is hidden once the game runs.
-        var progress = new Progress<(string state, double value)>(p => { if (operation == cts && !playing) Send(new { type = "progress", Text = p.state, Fraction = p.value }); });
+        var progress = new Progress<(string state, double value)>(p => { if (operation == cts && !playing) Send(new { type = "progress", text = p.state, fraction = p.value }); });
         // The finally clears busy and playing, returns the page to idle, resends state and
         // completes a deferred close.
         try
