@@ -138,7 +138,7 @@ internal static class JavaRuntime
             // Rooted names, names containing a colon, paths resolving outside root, entries whose
             // Unix mode bits mark a symbolic link, and entries that overrun the byte budget all
             // abort extraction.
-            if (Path.IsPathRooted(entry.FullName) || entry.FullName.Contains(':') || !path.StartsWith(root, StringComparison.OrdinalIgnoreCase) || ((uint)entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (remaining -= entry.Length) < 0) throw new InvalidDataException("В архиве Java обнаружен недопустимый файл.");
+            if (Path.IsPathRooted(entry.FullName) || entry.FullName.Contains(':') || !path.StartsWith(root, StringComparison.OrdinalIgnoreCase) || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (remaining -= entry.Length) < 0) throw new InvalidDataException("В архиве Java обнаружен недопустимый файл.");
             progress.Report(("Распаковываем Java 17", .8 + .19 * index++ / zip.Entries.Count));
             // Directory entries have an empty Name; they are validated and counted for progress
             // but create no file.

@@ -12,8 +12,8 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         try
         {
-            string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AltaNo-2");string name="Local\\AltaNoLauncher2";
-            using var single=new Mutex(true,name,out bool owner);if(!owner){MessageBox.Show("Лаунчер уже открыт.","AltaNo");return;}
+            string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AltaNo-2");
+            using var single=new Mutex(true,"Local\\AltaNoLauncher2",out bool owner);if(!owner){MessageBox.Show("Лаунчер уже открыт.","AltaNo");return;}
             Directory.CreateDirectory(root);
             using var window=new MainWindow(root);Application.Run(window);
         }catch(Exception error){MessageBox.Show(error.Message,"AltaNo",MessageBoxButtons.OK,MessageBoxIcon.Error);}

@@ -40,8 +40,7 @@ sealed record Settings(
         string host = match.Groups[1].Value.ToLowerInvariant();
         if (host.StartsWith('['))
         {
-            string item = host;
-            if (!IPAddress.TryParse(item[1..^1], out IPAddress check) ||
+            if (!IPAddress.TryParse(host[1..^1], out IPAddress check) ||
                 check.AddressFamily != AddressFamily.InterNetworkV6)
                 throw new InvalidDataException("Проверь адрес сервера. Укажи IP или домен и при необходимости порт от 1 до 65535.");
             host = $"[{check}]";
