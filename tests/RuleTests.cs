@@ -6,7 +6,7 @@ using static Lorlelio.Tests.PlayTests;
 
 namespace Lorlelio.Tests;
 
-/// <summary>The rules the jobs rest on.</summary>
+/// <summary>The rules the commands rest on.</summary>
 public class RuleTests
 {
     static readonly string Id = "abcdefghijklmnopqrstuv", Sha = new('A', 64);

@@ -3,8 +3,8 @@ using static Lorlelio.Tests.Window;
 
 namespace Lorlelio.Tests;
 
-/// <summary>The remaining jobs of the page, through the window as the program joins it.</summary>
-public class JobTests
+/// <summary>The page's other commands, through the window as the program joins it.</summary>
+public class CommandTests
 {
     [Fact]
     public void RefreshKeepsTheBuiltInReleaseWithoutTheFeedAndTakesTheSitesServer()

@@ -3,8 +3,8 @@ using static Lorlelio.Tests.Window;
 
 namespace Lorlelio.Tests;
 
-/// <summary>The account and admin jobs, from the page's commands to the site stand-in and back.</summary>
-public class AccountJobTests
+/// <summary>The account and admin commands, from the page to the site stand-in and back.</summary>
+public class AccountCommandTests
 {
     [Fact]
     public void ANewAccountIsSignedOutUntilMadeAdminThenPublishes()
