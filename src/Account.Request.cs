@@ -1,8 +1,9 @@
 /*
  * The one request path of Account: GET {site}/api/{path}, or POST with the body as camelCase JSON,
  * with an optional bearer session. The reply must be one JSON object. 200, 202 and 401 come back
- * to the caller; 410 means the challenge is gone; any other status shows the site's own text,
- * unless there is none or it holds one of the request's secrets.
+ * to the caller, and a 401 for the session still held clears it; 410 means the challenge is gone;
+ * any other status shows the site's own text, unless there is none or it holds one of the
+ * request's secrets.
  */
 using System.Net;
 using System.Net.Http.Headers;
@@ -34,6 +35,12 @@ internal sealed partial class Account
         if (data.ValueKind != JsonValueKind.Object)
             throw new InvalidOperationException(InvalidReply);
         HttpStatusCode status = response.StatusCode;
+        // A session the site refuses is cleared, unless another one replaced it meanwhile.
+        if (status == HttpStatusCode.Unauthorized && bearer != null && bearer == session)
+        {
+            session = null;
+            IsAdmin = false;
+        }
         if (status is HttpStatusCode.OK or HttpStatusCode.Accepted or HttpStatusCode.Unauthorized)
             return (status, data);
         // The site's own text is shown only when it carries none of what this request sent.

@@ -207,12 +207,7 @@ internal sealed partial class Account
             return null;
         var (status, data) = await RequestAsync("me", token, null, previous);
         // If session changed during the await, for example through SignOutAsync, the reply belongs
-        // to an old session and is dropped as null. A session the server refuses is cleared.
-        if (status == HttpStatusCode.Unauthorized && session == previous)
-        {
-            session = null;
-            IsAdmin = false;
-        }
+        // to an old session and is dropped as null. RequestAsync has cleared a refused session.
         if (status == HttpStatusCode.Unauthorized || session != previous)
             return null;
         string nickname = UserName(data);
@@ -274,12 +269,6 @@ internal sealed partial class Account
             pack = pack == null ? null : new { driveId = pack.DriveId, sha256 = pack.Sha256, name = pack.Name }
         };
         var (status, data) = await RequestAsync("publish", token, body, bearer);
-        // A session the server refuses is cleared, unless another one replaced it meanwhile.
-        if (status == HttpStatusCode.Unauthorized && session == bearer)
-        {
-            session = null;
-            IsAdmin = false;
-        }
         if (status == HttpStatusCode.Unauthorized)
             throw new InvalidOperationException("Срок сессии истёк. Войди снова.");
         if (status != HttpStatusCode.OK)
